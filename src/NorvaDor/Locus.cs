@@ -59,9 +59,9 @@ namespace NorvaDor
                 d = new Pen(Color.LightGreen);            // ２本描くのでロックオン前は薄い色に設定
             }
 
-            // ビットマップを作成しておく
+            // ビットマップを作成しておく (32 bits: Mono's libgdiplus paints no 24-bit bitmap on screen)
             if (locusB == null)
-                locusB = new Bitmap(Width, Height, PixelFormat.Format24bppRgb);
+                locusB = new Bitmap(Width, Height, PixelFormat.Format32bppRgb);
 
             int WH = (Width < Height) ? Width : Height;
             double t = WH / 8.0;
