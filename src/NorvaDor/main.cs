@@ -34,7 +34,7 @@ namespace NorvaDor
 		public string my_voice = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "voice.wav");
 		internal CmdMon cmdmon;
 
-		private GenericPort port;
+		internal GenericPort port;
 		private RELEASE REL;
 		private Thread releaser;
 
