@@ -277,7 +277,7 @@ namespace NorvaDor
 					}
 				}
 			}
-			catch (ObjectDisposedException)
+			catch (InvalidOperationException)
 			{
 			}
 			finally
