@@ -1,7 +1,7 @@
 // Stand-in for the guide controller hardware, which is not here. The HID and serial stand-ins both
 // pass the commands they get to it. It knows the identity, the temperature (a slowly falling
-// reading), the timed codes 0x10-0x60, the release and direction codes and the quit code; any
-// other code is refused with 0x84.
+// reading), the timed codes 0x10-0x60, the release and direction codes, the TS/ST mode codes 0x51
+// (on) and 0x52 (off) and the quit code; any other code is refused with 0x84.
 using System;
 using System.Globalization;
 using System.Text;
@@ -28,6 +28,8 @@ namespace Device
 					payload = new byte[] { (byte)'a', (byte)'-', (byte)'S', (byte)'G', (byte)'R', HardRevision, SoftRevision };
 					return 0x00;
 				case 0x04:		// quit
+				case 0x51:		// TS/ST mode on
+				case 0x52:		// TS/ST mode off
 				case 0x45:		// E
 				case 0x57:		// W
 				case 0x4E:		// N

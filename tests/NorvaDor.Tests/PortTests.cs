@@ -88,7 +88,9 @@ namespace NorvaDor.Tests
 		public void Serial_handshake_on_COM3_temperature_in_two_frames_and_refusal()
 		{
 			main f = new main();
-			GenericPort port = new GenericPort((int)GenericPort.Which.COM, new Settings(), 1);
+			Settings s = new Settings();
+			s.TS_ST_mode = 1;
+			GenericPort port = new GenericPort((int)GenericPort.Which.COM, s, 1);
 			try
 			{
 				ArrayList ports = port.get_ports(16);
@@ -102,10 +104,12 @@ namespace NorvaDor.Tests
 				Assert.True(ctrl.send("SLEW G", 200));
 
 				object pipe = port.alocate_pipe();
-				port.Set_command(pipe, new COM_buffer(0x51));
+				port.Set_command(pipe, new COM_buffer(0x7F));
 				Assert.True(port.start(pipe, new ManualResetEvent(false)));
 				Assert.Equal(0x84, port.Get_response(pipe).control);
 				port.release_pipe(pipe);
+				Assert.True(port.close_port());
+				Assert.False(port.isOpen);
 			}
 			finally
 			{
