@@ -132,8 +132,8 @@ namespace NorvaDor
 
 							// Delay2 goes before every slot except the first of the run. tur is
 							// zero only until the first frame of the loop, so the second test
-							// catches the first slot of each later loop.
-							if ((t > 0 && tur > 0) || (t == 0 && tur == 0 && l > 0))
+							// catches the first used slot of each later loop.
+							if ((t > 0 && tur > 0) || (tur == 0 && l > 0))
 							{
 								Control delay = box.Controls["Delay2"];
 								result = delayloop(CurS.DelayTime2, delay, false);

@@ -39,6 +39,28 @@ namespace NorvaDor.Tests
 		}
 
 		[Fact]
+		public void Later_loop_waits_delay2_before_its_first_slot_when_slot_0_is_off()
+		{
+			main f = Rig.connected();
+			try
+			{
+				f.S.current.expose[1].enabled = true;
+				f.S.current.expose[1].count = 1;
+				f.S.current.expose[1].time = 1;
+				f.S.current.loopcount = 2;
+				f.S.current.DelayTime2 = 2;
+				new RELEASE(f).releaseWorker();
+				Assert.Equal(2, f.Releases.Count);
+				TimeSpan between = ((releaselog)f.Releases[1]).open - ((releaselog)f.Releases[0]).close;
+				Assert.True(between.TotalSeconds >= 2);
+			}
+			finally
+			{
+				f.Dispose();
+			}
+		}
+
+		[Fact]
 		public void Run_with_an_addin_takes_the_frames_through_it()
 		{
 			string addin = Setting.addin_path().Replace('\\', Path.DirectorySeparatorChar);
