@@ -822,6 +822,7 @@ namespace NorvaDor
                                 {
                                     opened = true;
                                 }
+                                this.release_pipe(pipe);
                             }
                             else
                             {

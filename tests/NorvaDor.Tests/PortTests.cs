@@ -127,7 +127,8 @@ namespace NorvaDor.Tests
 			GenericPort port = new GenericPort((int)GenericPort.Which.ASCOM, s, 1);
 			try
 			{
-				Assert.True(port.open_port((string)port.get_ports(16)[0]));
+				// Each open hands its channel back, so a fifth open still finds one of the four.
+				for (int i = 0; i < 5; i++) Assert.True(port.open_port((string)port.get_ports(16)[0]));
 				Assert.Equal("Telescope.Simulator", port.DevicePath);
 				Controller ctrl = new Controller(f, port);
 				Assert.True(ctrl.send("N", 0));
