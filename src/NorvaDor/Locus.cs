@@ -103,6 +103,7 @@ namespace NorvaDor
             Image = locusB;
 
             locusG.Dispose();
+            p.Dispose(); d.Dispose(); f.Dispose(); b.Dispose();
 
             if (form.Errors != null)
             {
@@ -171,6 +172,7 @@ namespace NorvaDor
                 lastPoint = p;
 
                 locusG.Dispose();
+                d.Dispose(); ld.Dispose();
 
                 Refresh();
 
