@@ -69,8 +69,8 @@ namespace NorvaDor
             }
             filename = pForm.S.current.ErrorLogFolder + filename;
 
-            CtrlLog(filename);
-            // The list is cleared even when CtrlLog failed, because it swallows all errors.
+            // When CtrlLog failed, the list is kept and nothing more is written.
+            if (!CtrlLog(filename)) return;
             pForm.Control.Clear();
 
             // LKリーク記録出力
@@ -87,19 +87,20 @@ namespace NorvaDor
         }
 
         // 制御ログ出力
-        private void CtrlLog(string Filename)
+        private bool CtrlLog(string Filename)
         {
             if (pForm.Control == null)
             {
-                return;
+                return false;
             }
             if(pForm.Control.Count == 0 || Filename == "")
             {
-                return;
+                return false;
             }
+            Stream fOStream = null;
             try
             {
-                Stream fOStream = new FileStream(Filename, FileMode.Create);
+                fOStream = new FileStream(Filename, FileMode.Create);
                 StreamWriter fOWriter;
                 // Any language other than "ja" is written as ASCII, so Japanese text in those
                 // files would not survive.
@@ -136,9 +137,19 @@ namespace NorvaDor
                 }
                 fOWriter.Close();
                 fOStream.Close();
+                return true;
             }
             catch
             {
+                if (fOStream != null) fOStream.Close();
+                MSGBOX.Show(
+                    pForm.LC.get_massage("制御ログ") + "\r\n" +
+                    pForm.LC.get_massage("出力は中止されました。"),
+                    pForm.Text,
+                    MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, pForm.my_voice),
+                    pForm
+                    );
+                return false;
             }
         }
 

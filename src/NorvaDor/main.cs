@@ -371,7 +371,15 @@ namespace NorvaDor
 					MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, my_voice), this);
 			}
 			log.ControlLogOutput();
-			log.ReleasesOutput();
+			try
+			{
+				log.ReleasesOutput();
+			}
+			catch
+			{
+				MSGBOX.Show(LC.get_massage("レリーズ") + "\r\n" + LC.get_massage("出力は中止されました。"), Text,
+					MSGBOX.voice_and_sound(MSGBOX.BeepType.MB_OK, my_voice), this);
+			}
 		}
 
 		/// <summary>
