@@ -226,8 +226,6 @@ namespace NorvaDor
                 fOWriter = new StreamWriter(fOStream, Encoding.GetEncoding("Shift_JIS"));
             }
 
-            fOWriter = new StreamWriter(fOStream, Encoding.GetEncoding("Shift_JIS"));
-
             fOWriter.WriteLine(
                 "VideoDevice,\"" + pForm.S.current.VIDEOname + "\"," +
                 pForm.LC.get_massage("解像度") + "," +
