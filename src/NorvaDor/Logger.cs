@@ -196,7 +196,7 @@ namespace NorvaDor
             }
             filename = pForm.S.current.ErrorLogFolder + filename;
 
-            // ErrorLog has no try block, so a file error is thrown to the caller and the list is
+            // ErrorLog catches nothing, so a file error is thrown to the caller and the list is
             // not cleared.
             ErrorLog(filename);
             pForm.Errors.Clear();
@@ -215,46 +215,52 @@ namespace NorvaDor
             }
 
             Stream fOStream = new FileStream(Filename, FileMode.Create);
-            StreamWriter fOWriter;
-            if (pForm.LC.current_language != "ja")
+            try
             {
-                // エンコードを ASCII に変更
-                fOWriter = new StreamWriter(fOStream, Encoding.ASCII);
-            }
-            else
-            {
-                fOWriter = new StreamWriter(fOStream, Encoding.GetEncoding("Shift_JIS"));
-            }
+                StreamWriter fOWriter;
+                if (pForm.LC.current_language != "ja")
+                {
+                    // エンコードを ASCII に変更
+                    fOWriter = new StreamWriter(fOStream, Encoding.ASCII);
+                }
+                else
+                {
+                    fOWriter = new StreamWriter(fOStream, Encoding.GetEncoding("Shift_JIS"));
+                }
 
-            fOWriter.WriteLine(
-                "VideoDevice,\"" + pForm.S.current.VIDEOname + "\"," +
-                pForm.LC.get_massage("解像度") + "," +
-                "\"" +
-                pForm.video.DScap.videoWidth.ToString() + " X " +
-                pForm.video.DScap.videoHeight.ToString() +
-                "\"," +
-                ((pForm.S.current.UseAverage) ? pForm.LC.get_massage("移動平均使用") : pForm.LC.get_massage("サンプル値使用")) + "," +
-                pForm.LC.get_massage("状態凡例 0:手動,1:自動,2:シャターON,3:シャターOFF")
-            );
-
-            // The first column is the zero-based index of the sample in the list.
-            fOWriter.WriteLine(pForm.LC.get_massage("順,時刻,X誤差,Y誤差,温度,状態"));
-            int i;
-            errorlog er;
-            for (i = 0; i < pForm.Errors.Count; i++)
-            {
-                er = (errorlog)pForm.Errors[i];
                 fOWriter.WriteLine(
-                    "{0},{1},{2},{3},{4},{5}",
-                    i,
-                    er.pos.t.ToString("yyyy/MM/dd HH:mm:ss.fff"),
-                    er.pos.p.x, er.pos.p.y,
-                    er.temp,
-                    er.status
+                    "VideoDevice,\"" + pForm.S.current.VIDEOname + "\"," +
+                    pForm.LC.get_massage("解像度") + "," +
+                    "\"" +
+                    pForm.video.DScap.videoWidth.ToString() + " X " +
+                    pForm.video.DScap.videoHeight.ToString() +
+                    "\"," +
+                    ((pForm.S.current.UseAverage) ? pForm.LC.get_massage("移動平均使用") : pForm.LC.get_massage("サンプル値使用")) + "," +
+                    pForm.LC.get_massage("状態凡例 0:手動,1:自動,2:シャターON,3:シャターOFF")
                 );
+
+                // The first column is the zero-based index of the sample in the list.
+                fOWriter.WriteLine(pForm.LC.get_massage("順,時刻,X誤差,Y誤差,温度,状態"));
+                int i;
+                errorlog er;
+                for (i = 0; i < pForm.Errors.Count; i++)
+                {
+                    er = (errorlog)pForm.Errors[i];
+                    fOWriter.WriteLine(
+                        "{0},{1},{2},{3},{4},{5}",
+                        i,
+                        er.pos.t.ToString("yyyy/MM/dd HH:mm:ss.fff"),
+                        er.pos.p.x, er.pos.p.y,
+                        er.temp,
+                        er.status
+                    );
+                }
+                fOWriter.Close();
             }
-            fOWriter.Close();
-            fOStream.Close();
+            finally
+            {
+                fOStream.Close();
+            }
         }
 
         /// <summary>
@@ -318,37 +324,43 @@ namespace NorvaDor
             }
 
             Stream fOStream = new FileStream(Filename, FileMode.Create);
-            StreamWriter fOWriter;
-            if (pForm.LC.current_language != "ja")
+            try
             {
-                // エンコードを ASCII に変更
-                fOWriter = new StreamWriter(fOStream, Encoding.ASCII);
+                StreamWriter fOWriter;
+                if (pForm.LC.current_language != "ja")
+                {
+                    // エンコードを ASCII に変更
+                    fOWriter = new StreamWriter(fOStream, Encoding.ASCII);
+                }
+                else
+                {
+                    fOWriter = new StreamWriter(fOStream, Encoding.GetEncoding("Shift_JIS"));
+                }
+                fOWriter.WriteLine(pForm.LC.get_massage(
+                        "繰返,シーン,ショット,開始時刻,終了時刻,露出時間,開始温度,終了温度"
+                    )
+                );
+                // One row per exposure, with open and close times to the second.
+                for (int i = 0; i < pForm.Releases.Count; i++)
+                {
+                    releaselog rel;
+                    rel = (releaselog)pForm.Releases[i];
+                    fOWriter.WriteLine(
+                        "{0},{1},{2},{3},{4},{5},{6},{7}",
+                        rel.turn, rel.scene, rel.shot,
+                        rel.open.ToString("yyyy/MM/dd HH:mm:ss"), 
+                        rel.close.ToString("yyyy/MM/dd HH:mm:ss"),
+                        (rel.period + 0.05).ToString("0"),
+                        rel.opentemp,
+                        rel.closetemp
+                       );
+                }
+                fOWriter.Close();
             }
-            else
+            finally
             {
-                fOWriter = new StreamWriter(fOStream, Encoding.GetEncoding("Shift_JIS"));
+                fOStream.Close();
             }
-            fOWriter.WriteLine(pForm.LC.get_massage(
-                    "繰返,シーン,ショット,開始時刻,終了時刻,露出時間,開始温度,終了温度"
-                )
-            );
-            // One row per exposure, with open and close times to the second.
-            for (int i = 0; i < pForm.Releases.Count; i++)
-            {
-                releaselog rel;
-                rel = (releaselog)pForm.Releases[i];
-                fOWriter.WriteLine(
-                    "{0},{1},{2},{3},{4},{5},{6},{7}",
-                    rel.turn, rel.scene, rel.shot,
-                    rel.open.ToString("yyyy/MM/dd HH:mm:ss"), 
-                    rel.close.ToString("yyyy/MM/dd HH:mm:ss"),
-                    (rel.period + 0.05).ToString("0"),
-                    rel.opentemp,
-                    rel.closetemp
-                   );
-            }
-            fOWriter.Close();
-            fOStream.Close();
         }
     }
 }
