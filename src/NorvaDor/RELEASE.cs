@@ -446,6 +446,7 @@ namespace NorvaDor
 						aREL.connect = true;
 						if (!aREL.connect)
 						{
+							aREL.dispose();
 							aREL = new b_SGR.actualrelease("a-SGR", true);
 							aREL.path = path;
 							aREL.connect = true;
@@ -475,7 +476,11 @@ namespace NorvaDor
 					// the path has changed.
 					old_path = path;
 				}
-				catch { }
+				catch
+				{
+					MessageBox.Show(pForm.LC.get_massage("アドインよりの撮影が出来ません。")
+						, pForm.LC.get_massage("撮　影"));
+				}
 			}
 			return result;
 		}
