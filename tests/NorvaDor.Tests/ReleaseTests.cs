@@ -52,7 +52,8 @@ namespace NorvaDor.Tests
 				new RELEASE(f).releaseWorker();
 				Assert.Equal(2, f.Releases.Count);
 				TimeSpan between = ((releaselog)f.Releases[1]).open - ((releaselog)f.Releases[0]).close;
-				Assert.True(between.TotalSeconds >= 2);
+				// delayloop ends up to one 25 ms step early; without the wait the gap is a few ms.
+				Assert.True(between.TotalSeconds >= 1.5);
 			}
 			finally
 			{
