@@ -1269,7 +1269,7 @@ namespace NorvaDor
         /// Identity block expected in reply to command 0x00: these 5 bytes followed by hardware and
         /// software revision.
         /// </summary>
-        private byte[] dai1_a_SGR2 = new byte[5] { (byte)'a', (byte)'-', (byte)'S', (byte)'G', (byte)'R' }; // Matching aSGR
+        private byte[] identity = new byte[5] { (byte)'a', (byte)'-', (byte)'S', (byte)'G', (byte)'R' }; // Matching aSGR
 
         public HIDcomminucator(HID_recieve reciever, object Lock, Settings S, int timeunit)
         {
@@ -1471,20 +1471,20 @@ namespace NorvaDor
                     if (ibuf.control == 0x00 && obuf.control == 0x00)
                     {
                         ibuf.control = 0x04;
-                        if (ibuf.buffer.Length == dai1_a_SGR2.Length + 2)
+                        if (ibuf.buffer.Length == identity.Length + 2)
                         {
                             int i = 0;
-                            for (i = 0; i < dai1_a_SGR2.Length; i++)
+                            for (i = 0; i < identity.Length; i++)
                             {
-                                if (ibuf.buffer[i] != dai1_a_SGR2[i])
+                                if (ibuf.buffer[i] != identity[i])
                                 {
                                     break;
                                 }
                             }
-                            if (i == dai1_a_SGR2.Length)
+                            if (i == identity.Length)
                             {
-                                reciever.HardRevision = ibuf.buffer[dai1_a_SGR2.Length];
-                                reciever.SoftRevision = ibuf.buffer[dai1_a_SGR2.Length + 1];
+                                reciever.HardRevision = ibuf.buffer[identity.Length];
+                                reciever.SoftRevision = ibuf.buffer[identity.Length + 1];
                                 ibuf.control = 0x00;
                             }
                         }
