@@ -19,12 +19,12 @@ namespace NorvaDor
 		private int total_release_start;
 
 		/// <summary>
-		/// at counts the usable slots; atc counts down the slots left in the current loop; tur
-		/// counts frames taken since the loop began.
+		/// slots counts the usable slots; slots_left counts down the slots left in the current loop;
+		/// taken counts frames taken since the loop began.
 		/// </summary>
-		private int at;
-		private int atc;
-		private int tur;
+		private int slots;
+		private int slots_left;
+		private int taken;
 
 		private bool pause;
 		private b_SGR.actualrelease aREL;
@@ -67,7 +67,7 @@ namespace NorvaDor
 		/// </summary>
 		public void releaseWorker()
 		{
-			at = 0;
+			slots = 0;
 			pause = false;
 			bool result = true;
 			// Rebuilds the add-in wrapper when the add-in path set on it differs from the one used
@@ -87,7 +87,7 @@ namespace NorvaDor
 					int T = CurS.expose[i].count * CurS.expose[i].time;
 					if (T > 0)
 					{
-						at++;
+						slots++;
 						total_release_time += T;
 						if (CurS.expose[i].darkcomp) total_release_time += T;
 						if (CurS.CanonMirrorUP)
@@ -102,12 +102,12 @@ namespace NorvaDor
 			}
 			if (total_release_time > 0)
 			{
-				// Between-slot waits come at * loopcount - 1 times, because the first slot of the
+				// Between-slot waits come slots * loopcount - 1 times, because the first slot of the
 				// whole run takes no Delay2 wait.
 				total_release_time *= CurS.loopcount;
 				total_release_time += CurS.DelayTime;
-				if (CurS.CanonMirrorUP) total_release_time += (CurS.DelayTime + 1) * (at * CurS.loopcount - 1);
-				total_release_time += CurS.DelayTime2 * (at * CurS.loopcount - 1);
+				if (CurS.CanonMirrorUP) total_release_time += (CurS.DelayTime + 1) * (slots * CurS.loopcount - 1);
+				total_release_time += CurS.DelayTime2 * (slots * CurS.loopcount - 1);
 				// Reference point for the remaining-minutes display in delayloop; release_pause
 				// moves it forward by the time spent paused.
 				total_release_start = Environment.TickCount;
@@ -115,25 +115,25 @@ namespace NorvaDor
 				pForm.SetBackColor("release", Color.DarkBlue);
 				for (int l = 0; l < CurS.loopcount; l++)
 				{
-					atc = at;
+					slots_left = slots;
 					pForm.SetText("loop", (l + 1).ToString() + "\r\nof " + CurS.loopcount.ToString());
-					tur = 0;
+					taken = 0;
 
 					for (int t = 0; t < 6; t++)
 					{
 						pForm.now_exposing = false;
 						if (CurS.expose[t].enabled && CurS.expose[t].count > 0 && CurS.expose[t].time > 0)
 						{
-							pForm.SetText("Turn", (at - atc + 1).ToString() + "\r\nof " + at.ToString());
+							pForm.SetText("Turn", (slots - slots_left + 1).ToString() + "\r\nof " + slots.ToString());
 							pForm.SetText("Counter", "1\r\nof " + CurS.expose[t].count.ToString());
 
 							release_pause();
 							dither_wait();
 
-							// Delay2 goes before every slot except the first of the run. tur is
+							// Delay2 goes before every slot except the first of the run. taken is
 							// zero only until the first frame of the loop, so the second test
 							// catches the first used slot of each later loop.
-							if ((t > 0 && tur > 0) || (tur == 0 && l > 0))
+							if ((t > 0 && taken > 0) || (taken == 0 && l > 0))
 							{
 								Control delay = box.Controls["Delay2"];
 								result = delayloop(CurS.DelayTime2, delay, false);
@@ -142,7 +142,7 @@ namespace NorvaDor
 
 							// Without mirror-up, only the first slot of a loop waits the start
 							// delay; later slots go straight to the shutter.
-							if (CurS.CanonMirrorUP || tur == 0)
+							if (CurS.CanonMirrorUP || taken == 0)
 							{
 								result = MirrorUP(true);
 								if (!result) break;
@@ -151,7 +151,7 @@ namespace NorvaDor
 							result = releasesesstion(CurS.expose[t].count, CurS.expose[t].time, t + 1, l + 1);
 							if (!result) break;
 
-							atc--;
+							slots_left--;
 						}
 					}
 					if (!result) break;
@@ -169,11 +169,11 @@ namespace NorvaDor
 		private bool releasesesstion(int count, int timer, int turn, int loop)
 		{
 			bool result = true;
-			releaselog viewer;
+			releaselog record;
 
 			for (int i = 1; i <= count; i++)
 			{
-				tur++;
+				taken++;
 				pForm.SetText("Counter", i.ToString() + "\r\nof " + count.ToString());
 				pForm.SetBackColor("release", Color.DarkRed);
 				if (CurS.ScreenOFF) USER32.monitor(pForm.Handle, false);
@@ -195,7 +195,7 @@ namespace NorvaDor
 				if (!result) break;
 				// The log entry takes its open and close text from textBoxTMP, read before and
 				// after the exposure.
-				viewer = new releaselog(pForm.GetText("textBoxTMP"), loop, turn, i);
+				record = new releaselog(pForm.GetText("textBoxTMP"), loop, turn, i);
 				if (pForm.Errors != null)
 					pForm.Errors.Add(new errorlog(2,
 						new position(DateTime.Now, new point(turn, i), 0), pForm.calTemp));
@@ -208,12 +208,12 @@ namespace NorvaDor
 				pForm.now_exposing = false;
 				if (!result) break;
 
-				viewer.Close(pForm.GetText("textBoxTMP"));
+				record.Close(pForm.GetText("textBoxTMP"));
 				if (pForm.Errors != null)
 					pForm.Errors.Add(new errorlog(3,
 						new position(DateTime.Now, new point(turn, i), 0), pForm.calTemp));
 
-				pForm.Releases.Add(viewer);
+				pForm.Releases.Add(record);
 				if (CurS.ScreenOFF) USER32.monitor(pForm.Handle, true);
 
 				if (!result) break;
@@ -365,12 +365,12 @@ namespace NorvaDor
 				&& pForm.S.current.ditherdiameter > 0
 				&& pForm.lockon)
 			{
-				bool i = true;
+				bool shown = true;
 				while (!pForm.dither_set || !pForm.dither_comp)
 				{
 					Thread.Sleep(pForm.S.current.CuptureInterval);
-					i = !i;
-					pForm.visible(pForm.dither, i);
+					shown = !shown;
+					pForm.visible(pForm.dither, shown);
 				}
 				pForm.visible(pForm.dither, true);
 			}
