@@ -49,15 +49,6 @@ namespace NorvaDor
             CurS = form.S.current;
 
             this.BackColor = form.BackColor;                // 背景色の設定
-            Pen d;
-            if (CurS.UseAverage)
-            {
-                d = new Pen(Color.LightBlue);            // ２本描くのでロックオン前は薄い色に設定
-            }
-            else
-            {
-                d = new Pen(Color.LightGreen);            // ２本描くのでロックオン前は薄い色に設定
-            }
 
             // ビットマップを作成しておく (32 bits: Mono's libgdiplus paints no 24-bit bitmap on screen)
             if (locusB == null)
@@ -103,7 +94,7 @@ namespace NorvaDor
             Image = locusB;
 
             locusG.Dispose();
-            p.Dispose(); d.Dispose(); f.Dispose(); b.Dispose();
+            p.Dispose(); f.Dispose(); b.Dispose();
 
             if (form.Errors != null)
             {
