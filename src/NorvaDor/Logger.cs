@@ -3,8 +3,6 @@ using System.IO;
 using System.Text;
 using System.Xml.Serialization;
 
-using NorvaDor;
-
 namespace NorvaDor
 {
     // 制御ログ・エラーログクラス
